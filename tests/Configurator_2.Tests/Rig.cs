@@ -52,7 +52,16 @@ namespace Configurator_2.Tests
 
         void CloseMessages()
         {
-            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != Form && closed.Add(f)).ToList())
+            List<Form> boxes;
+            try
+            {
+                boxes = Application.OpenForms.Cast<Form>().ToList();
+            }
+            catch (InvalidOperationException)       // a box opened by the update thread meanwhile; next tick
+            {
+                return;
+            }
+            foreach (var box in boxes.Where(f => f != Form && f.IsHandleCreated && closed.Add(f)))
             {
                 var text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                 lock (messages) messages.Add((string)text?.GetValue(box) ?? box.Text);

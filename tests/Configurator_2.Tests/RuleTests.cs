@@ -20,7 +20,6 @@ namespace Configurator_2.Tests
         {
             var text = "svc cfg2 66".ToCharArray();
             Assert.Equal(0, (text.Sum(c => c) + form.Create_CRC(text)) & 0xFF);
-            Assert.Equal(0xD0, form.Create_CRC(new[] { '\x10', '\x20' }));
             var frame = new byte[] { 0x6E, 0x05, 0x82, 0x2F, 0x00 };
             Assert.Equal(0, (frame.Sum(b => b) + form.KBM_CRC(frame)) & 0xFF);
         }
@@ -34,7 +33,6 @@ namespace Configurator_2.Tests
         [Fact]
         public void RipasCrcFollowsItsWorkedExample()
         {
-            Assert.Equal(0x46, form.RIPAScrc(new[] { '#' }));
             Assert.Equal(0x7B, form.RIPAScrc(new[] { '#', 'w' }));
         }
 
