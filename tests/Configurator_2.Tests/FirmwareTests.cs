@@ -14,7 +14,7 @@ namespace Configurator_2.Tests
         static readonly byte[] Signature = { 0x50, 0x72, 0x6F, 0x74, 0x6F, 0x6E, 0x4F, 0x72, 0x65, 0x6C };
 
         static byte[] Image(bool signed) =>
-            Enumerable.Range(0, 300).Select(i => (byte)(i * 7 + 3)).Take(100)
+            Enumerable.Range(0, 100).Select(i => (byte)(i * 7 + 3))
                 .Concat(signed ? Signature : new byte[10]).Concat(Enumerable.Range(0, 190).Select(i => (byte)i)).ToArray();
 
         /// <summary>The image as 16-byte data records and the end record; one record's checksum spoilt if asked.</summary>
