@@ -205,7 +205,9 @@ namespace Configurator_2
 
         private void StartUpdate_Click(object sender, EventArgs e)          //кнопка "обновить ПО" запускает поток обновления ПО
         {
-            // Runs the update off the UI thread so the form stays responsive.
+            // Runs the update off the UI thread so the form stays responsive. The pages stay
+            // locked until it ends, so that nothing else drives the port meanwhile.
+            tabControl1.Enabled = false;
             Thread update = new Thread(new ThreadStart(Update_firmware));
             update.Start();
         }
@@ -1275,6 +1277,7 @@ namespace Configurator_2
                 {
                     UpdateProgress.Visible = false;         //скрываем элементы интерфейса ответственные за выполнение процесса обновления ПО
                     UpdateLabel.Visible = false;
+                    tabControl1.Enabled = true;
                     // The port is still at the bootloader speed, so tabs and protocol selection
                     // are reset. The user must detect or pick the protocol again, which sets speed
                     // and parity anew.
@@ -1300,6 +1303,7 @@ namespace Configurator_2
                 {
                     UpdateProgress.Visible = false;
                     UpdateLabel.Visible = false;
+                    tabControl1.Enabled = true;
                 });
                 return;
             }
@@ -1386,6 +1390,7 @@ namespace Configurator_2
                     {
                         UpdateProgress.Visible = false;         //скрываем элементы интерфейса ответственные за выполнение процесса обновления ПО
                         UpdateLabel.Visible = false;
+                        tabControl1.Enabled = true;
                         tabControl1.TabPages.Remove(ConfigPage);    //удаляем вкладки, чтобы заставить пользователя заново пройти алгоритм подключения
                         tabControl1.TabPages.Remove(RipasTestPage);
                         tabControl1.TabPages.Remove(ElsistarTestPage);
@@ -1403,6 +1408,7 @@ namespace Configurator_2
                     {
                         UpdateProgress.Visible = false;     //скрываем прогресс обновления
                         UpdateLabel.Visible = false;
+                        tabControl1.Enabled = true;
                     });
                 }
                 catch (InvalidOperationException)           //если порт закрылся или не открыт
@@ -1412,6 +1418,7 @@ namespace Configurator_2
                     {
                         UpdateProgress.Visible = false;     //скрываем прогресс обновления
                         UpdateLabel.Visible = false;
+                        tabControl1.Enabled = true;
                     });
                 }
 

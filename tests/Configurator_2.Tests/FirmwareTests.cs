@@ -68,9 +68,12 @@ namespace Configurator_2.Tests
                 rig.Connect("РИПАС");
                 Choose(rig, HexFile(Image(true)));
                 rig.Click("UpdatePage", "StartUpdate");
+                rig.Click("UpdatePage", "StartUpdate");     // a second click while the first update runs
                 rig.WaitFor(() => rig.Said("ПО обновлено.") && rig.Pages.Length == 1);
                 Assert.Equal(Image(true), File.ReadAllBytes(saved));
+                Assert.False(rig.Logged("ignored") || rig.Logged("unknown byte"));
                 Assert.Equal(-1, rig.Get<ComboBox>("ProtocolBox").SelectedIndex);
+                Assert.True(rig.Get<TabControl>("tabControl1").Enabled);
             }
         }
 
