@@ -294,12 +294,12 @@ namespace Configurator_2
                 i = 0;
                 // A reply is data bytes, then its checksum byte, then CR (13). It must end within
                 // ten bytes and carry at least six data bytes, so that buff[5] exists after
-                // trimming.
+                // trimming. A 13 before index 7 is a data or checksum byte, not the CR.
                 while (i < 10)
                 {
                     buff[i] = (byte)port.ReadByte();                //читаем ответ устройства
 
-                    if (buff[i] == 13)                              //если получен символ возврата каретки, то вычисляем КС
+                    if (buff[i] == 13 && i > 6)                     //если получен символ возврата каретки, то вычисляем КС
                     {
                         cs = buff[i - 1];                           //берем из буфера байт КС
                         // Length i-1 keeps indexes 0..i-2, dropping the checksum at i-1 and the CR
@@ -363,7 +363,7 @@ namespace Configurator_2
                     {
                         buff[i] = (byte)port.ReadByte();            //читаем ответ устройства
 
-                        if (buff[i] == 13)                          //если получен символ возврата каретки, то вычисляем КС
+                        if (buff[i] == 13 && i > 6)                 //если получен символ возврата каретки, то вычисляем КС
                         {
                             cs = buff[i - 1];                       //берем из буфера байт КС
                             Array.Resize(ref buff, i - 1);          //отрезаем от данных КС и символ возврата каретки
@@ -416,7 +416,7 @@ namespace Configurator_2
                 {
                     buff[i] = (byte)port.ReadByte();                //читаем ответ устройства
 
-                    if (buff[i] == 13)                              //если получен символ возврата каретки, то вычисляем КС
+                    if (buff[i] == 13 && i > 6)                     //если получен символ возврата каретки, то вычисляем КС
                     {
                         cs = buff[i - 1];                           //берем из буфера байт КС
                         Array.Resize(ref buff, i - 1);              //отрезаем от данных КС и символ возврата каретки
@@ -470,7 +470,7 @@ namespace Configurator_2
                 {
                     buff[i] = (byte)port.ReadByte();                //читаем ответ устройства
 
-                    if (buff[i] == 13)                              //если получен символ возврата каретки, то вычисляем КС
+                    if (buff[i] == 13 && i > 6)                     //если получен символ возврата каретки, то вычисляем КС
                     {
                         cs = buff[i - 1];                           //берем из буфера байт КС
                         Array.Resize(ref buff, i - 1);              //отрезаем от данных КС и символ возврата каретки
@@ -912,7 +912,7 @@ namespace Configurator_2
                 {
                     buff[i] = (byte)port.ReadByte();                //читаем ответ устройства
 
-                    if (buff[i] == 13)                          //если получен символ возврата каретки, то вычисляем КС
+                    if (buff[i] == 13 && i > 6)                 //если получен символ возврата каретки, то вычисляем КС
                     {
                         cs = buff[i - 1];                       //берем из буфера байт КС
                         Array.Resize(ref buff, i - 1);          //отрезаем от данных КС и символ возврата каретки
@@ -945,7 +945,7 @@ namespace Configurator_2
                 {
                     buff[i] = (byte)port.ReadByte();                //читаем ответ устройства
 
-                    if (buff[i] == 13)                          //если получен символ возврата каретки, то вычисляем КС
+                    if (buff[i] == 13 && i > 6)                 //если получен символ возврата каретки, то вычисляем КС
                     {
                         cs = buff[i - 1];                       //берем из буфера байт КС
                         Array.Resize(ref buff, i - 1);          //отрезаем от данных КС и символ возврата каретки

@@ -12,6 +12,7 @@ namespace Configurator_2.Tests
         [Theory]
         [InlineData(0xA5, 0x42, "КБМ", 2)]
         [InlineData(0x5A, 0xE6, "НЕТ", 4)]     // display codes past the list show as its last entry
+        [InlineData(0x0D, 0x21, "ЭЛСИСТАР", 1)]  // a data byte of 13, the value of the CR that ends a reply
         public void ReadingShowsTheDeviceConfiguration(int cfg1, int cfg2, string protocol, int display)
         {
             using (var rig = new Rig(cfg2, cfg1))

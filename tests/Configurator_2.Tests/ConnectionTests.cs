@@ -56,6 +56,7 @@ namespace Configurator_2.Tests
 
         [Theory]
         [InlineData(0x00, "РИПАС", "Протокол связи определен как РИПАС")]
+        [InlineData(0x0D, "РИПАС", "Протокол связи определен как РИПАС")]    // a data byte of 13, as the CR that ends a reply
         [InlineData(0x20, "ЭЛСИСТАР", "Протокол связи определен как ЭЛСИСТАР")]
         [InlineData(0xE0, "НЕТ", "Конфигурация без протокола связи!")]
         [InlineData(0x40, "КБМ", "Протокол связи определен как КБМ")]
