@@ -190,6 +190,10 @@ namespace Configurator_2
                 {
                     CommunicationBox.SelectedIndex = -1;        //сбрасываем список доступных портов                  
                 }
+                catch (IOException)                     //если порт недоступен
+                {
+                    CommunicationBox.SelectedIndex = -1;
+                }
 
             }
             else              //если список портов пуст
@@ -1463,6 +1467,11 @@ namespace Configurator_2
                 {
                     MessageBox.Show("Выбранный порт занят!\nЗакройте все приложения, использующие данный порт и выберите его заново.");
                     CommunicationBox.SelectedIndex = -1;        //сбрасываем список доступных портов                  
+                }
+                catch (IOException)                     //если порт недоступен, например адаптер отключен
+                {
+                    MessageBox.Show("Не удалось открыть выбранный порт!\nВозможно адаптер был отключен от ПК.");
+                    CommunicationBox.SelectedIndex = -1;
                 }
             }
         }

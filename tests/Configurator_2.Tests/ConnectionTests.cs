@@ -34,6 +34,12 @@ namespace Configurator_2.Tests
                 Assert.Equal(Rig.Port, rig.SerialPort.PortName);
                 Assert.True(rig.SerialPort.IsOpen);
                 Assert.True(rig.Get<Panel>("Protocolpanel").Enabled);
+
+                rig.Get<ComboBox>("CommunicationBox").Items.Add("/dev/ttyUSB9");     // listed, but its adapter is gone
+                rig.Pick("CommunicationBox", "/dev/ttyUSB9");
+                Assert.Equal("Не удалось открыть выбранный порт!\nВозможно адаптер был отключен от ПК.", rig.LastMessage);
+                Assert.Equal(-1, rig.Get<ComboBox>("CommunicationBox").SelectedIndex);
+                Assert.False(rig.Get<Panel>("Protocolpanel").Enabled);
             }
         }
 
