@@ -1128,6 +1128,7 @@ namespace Configurator_2
                         MessageBox.Show("Данный файл не предназначен для данного оборудования!");
                         label18.Text = "Не выбран.";        //обнуляем выбранный файл
                         StartUpdate.Enabled = false;        //и запрещаем обновление ПО
+                        file.Close();
                         return;
                         }
                     //иначе файл загружен успешно, выводим его путь и разрешаем кнопку "обновить ПО"
@@ -1143,17 +1144,25 @@ namespace Configurator_2
                 // After the colon, each record decodes as: byte 0 data length, bytes 1–2 address
                 // (high byte first), byte 3 record type, data from byte 4, checksum last. The type
                 // byte is not read, so every record other than the exact end-of-file line has its
-                // data copied to its address.
-                line_hex_arr = Convert.FromHexString(line.Trim(':'));
+                // data copied to its address. A line that is not hex counts as an empty record.
+                try
+                {
+                    line_hex_arr = Convert.FromHexString(line.Trim(':'));
+                }
+                catch (FormatException)
+                {
+                    line_hex_arr = Array.Empty<byte>();
+                }
 
-                // A valid record sums to zero modulo 256, checksum included. Example: 02 00 00 00
-                // AA BB sums to 0x167, so its checksum is 0x99, and 0x167 + 0x99 = 0x200, whose
-                // low byte is 0.
-                if (Crc(line_hex_arr) != 0)                 //проверка контрольной суммы
+                // A valid record holds its four header bytes, its data and its checksum, and sums
+                // to zero modulo 256, checksum included. Example: 02 00 00 00 AA BB sums to 0x167,
+                // so its checksum is 0x99, and 0x167 + 0x99 = 0x200, whose low byte is 0.
+                if (line_hex_arr.Length == 0 || line_hex_arr.Length < line_hex_arr[0] + 5 || Crc(line_hex_arr) != 0)   //проверка длины и контрольной суммы
                 {
                     MessageBox.Show("Файл поврежден или имеет не верный формат!");
                     label18.Text = "Не выбран.";            //обнуляем выбранный файл
                     StartUpdate.Enabled = false;            //и запрещаем обновление ПО
+                    file.Close();
                     return;
                 }
 
@@ -1171,6 +1180,7 @@ namespace Configurator_2
                     addr++;
                 }
             }
+            file.Close();
             return;
         }
 

@@ -17,8 +17,8 @@ namespace Configurator_2.Tests
             Enumerable.Range(0, 100).Select(i => (byte)(i * 7 + 3))
                 .Concat(signed ? Signature : new byte[10]).Concat(Enumerable.Range(0, 190).Select(i => (byte)i)).ToArray();
 
-        /// <summary>The image as 16-byte data records and the end record; one record's checksum spoilt if asked.</summary>
-        static string HexFile(byte[] image, bool damaged = false)
+        /// <summary>The image as 16-byte data records and the end record; one record's checksum spoilt, or a line put after the first, if asked.</summary>
+        static string HexFile(byte[] image, bool damaged = false, string inserted = null)
         {
             var lines = new List<string>();
             for (int a = 0; a < image.Length; a += 16)
@@ -28,6 +28,8 @@ namespace Configurator_2.Tests
                 record.Add((byte)(-record.Sum(b => b) + (damaged && a == 32 ? 1 : 0)));
                 lines.Add(":" + string.Concat(record.Select(b => b.ToString("X2"))));
             }
+            if (inserted != null)
+                lines.Insert(1, inserted);
             lines.Add(":00000001FF");
             var path = Path.GetTempFileName();
             File.WriteAllLines(path, lines);
@@ -46,16 +48,19 @@ namespace Configurator_2.Tests
         [Theory]
         [InlineData(true, false, "Файл успешно прочитан.")]
         [InlineData(true, true, "Файл поврежден или имеет не верный формат!")]
+        [InlineData(true, false, "Файл поврежден или имеет не верный формат!", "")]
+        [InlineData(true, false, "Файл поврежден или имеет не верный формат!", "not a record")]
         [InlineData(false, false, "Данный файл не предназначен для данного оборудования!")]
-        public void ChoosingAFileChecksItsRecordsAndSignature(bool signed, bool damaged, string message)
+        public void ChoosingAFileChecksItsRecordsAndSignature(bool signed, bool damaged, string message, string inserted = null)
         {
             using (var rig = new Rig(0x00))
             {
-                var path = HexFile(Image(signed), damaged);
+                var path = HexFile(Image(signed), damaged, inserted);
                 Choose(rig, path);
                 Assert.Equal(message, rig.LastMessage);
-                Assert.Equal(signed && !damaged, rig.Get<Button>("StartUpdate").Enabled);
-                Assert.Equal(signed && !damaged ? path : "Не выбран.", rig.Get<Label>("label18").Text);
+                bool read = message == "Файл успешно прочитан.";
+                Assert.Equal(read, rig.Get<Button>("StartUpdate").Enabled);
+                Assert.Equal(read ? path : "Не выбран.", rig.Get<Label>("label18").Text);
             }
         }
 
